@@ -19,6 +19,7 @@ public static class World {
     /// <summary>Destroys the previous world, if any, and builds a new one.</summary>
     public static void Create() {
         foreach (GameObject root in s_roots) Object.Destroy(root);
+        foreach (Character character in Character.GetAllCharacters()) Object.Destroy(character.gameObject);
         s_roots.Clear();
         Engine.Flush();
         Console.m_visible = TextInput.m_visible = Menu.m_visible = InventoryGui.m_visible = StoreGui.m_visible = false;
