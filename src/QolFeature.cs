@@ -33,7 +33,7 @@ namespace PelvaBex {
         /// Marks the feature unavailable before stopping it, so Tick and SetEnabled do nothing from
         /// then on.
         /// </summary>
-        public void Fail(Exception error) { Available = false; Status = "Unavailable: " + error.Message; Dispose(); }
+        public void Fail(Exception error) { Available = false; Status = "Unavailable: " + error.GetBaseException().Message; Dispose(); }
         /// <summary>
         /// The Running guard makes repeated calls harmless, so OnStop runs at most once.
         /// </summary>

@@ -163,10 +163,9 @@ namespace PelvaBex.Tests {
             try {
                 using (Game game = new Game()) {
                     Assert.Contains("[Error:PelvaBex] Full-duration food:", game.Output);
-                    Assert.Contains(reason, game.Output);
                     game.Key("F8");
                     Assert.Contains("[greyed: ON   Full-duration food]", game.Menu);
-                    Assert.Contains("Unavailable: ", game.Menu);
+                    Assert.Contains("Unavailable: " + reason, game.Menu);
                     Assert.Contains("[ON   24-hour minimap clock]", game.Menu);
                     game.Click("Full-duration food");
                     Assert.Contains("[greyed: ON   Full-duration food]", game.Menu);
