@@ -46,7 +46,6 @@ namespace UnityEngine {
             Attach(transform);
             foreach (Type type in types.Where(t => t != typeof(RectTransform))) AddComponent(type);
         }
-        public GameObject gameObject { get { return this; } }
         public bool activeSelf { get { return active; } }
         public bool activeInHierarchy { get { return active && (!transform.parent || transform.parent.gameObject.activeInHierarchy); } }
         public void SetActive(bool value) { active = value; Engine.Wake(this); }
