@@ -31,7 +31,7 @@ namespace PelvaBex {
         /// </summary>
         private static float AdjustFactor(float nativeFactor, Player player) {
             bool active = instance != null && instance.Running && instance.Available && instance.Enabled &&
-                (bool)player && player == Player.m_localPlayer;
+                player && player == Player.m_localPlayer;
             return FoodFactorPolicy.Apply(nativeFactor, active);
         }
 
